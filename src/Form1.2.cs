@@ -13,7 +13,6 @@ using System.Drawing.Drawing2D;
 using System.Threading;
 using System.Net;
 using MetroFramework.Forms;
-using NativeWifi;
 using System.Windows.Interop;
 using Windows.Devices.Bluetooth;
 
@@ -51,9 +50,9 @@ namespace PrineVan
 			buttonStartServer.Enabled = false;
 			buttonStartSerialPort.Enabled = false;
 			try {
+				isRunning = true;
 				tcpThread = new Thread(onTCPServer);
 				tcpThread.Start();
-				isRunning = true;
 				dataThread = new Thread(onProcessingDataThread);
 				dataThread.Start();
 			} catch (Exception ex) {
@@ -668,11 +667,13 @@ namespace PrineVan
 					onAddHistory("Wake up " + concat);
 					break;
 				case Telrevex_message_tcp_func_e.Telrevex_Msg_Tcp_Fuc_Runtime_Body_Move:
+					float runtimeMoveEn = BitConverter.ToSingle(recvBuffer, 16);
 					this.Invoke(new Action(() => {
 						textBoxDynamicBodyMoveEn.Text = runtimeMoveEn.ToString("0.0");
 					}));
 					break;
 				case Telrevex_message_tcp_func_e.Telrevex_Msg_Tcp_Fuc_WiFi_Signal:
+					int wifiRssi = BitConverter.ToInt32(recvBuffer, 16);
 					this.Invoke(new Action(() => {
 						textBoxWiFiRssi.Text = wifiRssi.ToString();
 					}));

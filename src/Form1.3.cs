@@ -56,8 +56,12 @@ namespace PrineVan
             {
                 serialPort.Close();
             }
-            // This ends the application itself, not only this form.
-            Application.Exit();
+            // This ends the application itself, not only this form; the exit closes the form
+            // again, and that second closing does not call it once more.
+            if (e.CloseReason != CloseReason.ApplicationExitCall)
+            {
+                Application.Exit();
+            }
         }
 
 

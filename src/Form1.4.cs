@@ -9,18 +9,14 @@ using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 using System.IO.Ports;
 using System.Data;
 using System.Windows.Forms.DataVisualization.Charting;
-using Windows.Media.Capture;
-using Windows.Media.MediaProperties;
 using Microsoft.VisualBasic.ApplicationServices;
 using System.Runtime.CompilerServices;
-using Windows.Devices.Enumeration;
 using static System.Net.WebRequestMethods;
 using System.Net.Sockets;
 using System.Net;
 using ManagedNativeWifi;
 using System.Numerics;
 using System.IO;
-using Windows.UI.Xaml;
 
 namespace PrineVan
 {

@@ -295,12 +295,11 @@ namespace PrineVan
             serialPort.BaudRate = 115200;
             serialPort.PortName = comboBoxSerialPort.Text;
             serialPort.Open();
-            serialThread = new Thread(new ThreadStart(onReceivingSerialPort));
-            // isRunning is set only after the receive thread starts; the loop checks the flag
-            // right away, so the reader can quit at once if the flag is still false at that
-            // moment.
-            serialThread.Start();
+            // isRunning is set before the receive thread starts, since its loop checks the flag
+            // right away.
             isRunning = true;
+            serialThread = new Thread(new ThreadStart(onReceivingSerialPort));
+            serialThread.Start();
             dataThread = new Thread(new ThreadStart(onProcessingDataThread));
             dataThread.Start();
         }

@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using PrineVan;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PrineVan.Tests
+{
+    /// <summary>Form1 as Program opens it, reached by reflection, and the sensor's side of the frames.</summary>
+    static class Sensor
+    {
+        const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Instance;
+
+        public static Form1 Open()
+        {
+            var form = new Form1();
+            form.Show();
+            Application.DoEvents();
+            return form;
+        }
+
+        public static T Get<T>(this Form1 form, string field) => (T)typeof(Form1).GetField(field, Flags).GetValue(form);
+
+        public static void Fire(this Form1 form, string handler) =>
+            typeof(Form1).GetMethod(handler, Flags).Invoke(form, new object[] { null, EventArgs.Empty });
+
+        public static void Type(this Form1 form, string box, string text) => form.Get<Control>(box).Text = text;
+
+        /// <summary>Pumps the window's messages until the condition holds, since the data thread uses Invoke.</summary>
+        public static bool WaitFor(Func<bool> condition, int milliseconds = 5000)
+        {
+            var end = DateTime.Now.AddMilliseconds(milliseconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                {
+                    return false;
+                }
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            return true;
+        }
+
+        /// <summary>A frame as the sensor sends it: header, big-endian length and command, 4-byte values big-endian.</summary>
+        public static byte[] Frame(Telrevex_message_tcp_func_e command, params object[] values)
+        {
+            var payload = new List<byte>();
+            foreach (var value in values)
+            {
+                var bytes = value is float f ? BitConverter.GetBytes(f) : value is byte[] raw ? raw : BitConverter.GetBytes((int)value);
+                payload.AddRange(value is byte[] ? bytes : bytes.Reverse());
+            }
+            var frame = new List<byte> { 0x13, 0x01, 0x01, 0x01, 0x9B, 0x00, 0x00, 0x00, 0x10, 0x27 };
+            frame.AddRange(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(payload.Count + 2)));
+            frame.Add((byte)((int)command >> 8));
+            frame.Add((byte)command);
+            frame.AddRange(payload);
+            return frame.ToArray();
+        }
+
+        /// <summary>A Vital_Sign frame: breathing rate and energy, heart rate and energy, distance, moving energy, reliability, body move.</summary>
+        public static byte[] VitalSign(float breath, float heart, int reliability) =>
+            Frame(Telrevex_message_tcp_func_e.Telrevex_Msg_Tcp_Fuc_Vital_Sign, breath, 0.5f, heart, 0.25f, 1.2f, 0.1f, reliability, 0f, 0f);
+    }
+}
