@@ -313,6 +313,8 @@ namespace PrineVan
 							comboBoxUploadData.SelectedIndex = 3;
 						} else if (interval < 1000) {
 							comboBoxUploadData.SelectedIndex = 4;
+						} else if (interval < 2000) {
+							comboBoxUploadData.SelectedIndex = 5;
 						} else if (interval >= 2000) {
 							comboBoxUploadData.SelectedIndex = 6;
 						}

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.IO;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Threading;
 using System.Windows.Forms;
 using PrineVan;
@@ -65,8 +68,71 @@ namespace PrineVan.Tests
             return frame.ToArray();
         }
 
+        /// <summary>The next frame that the program sends: its command and its payload, 4-byte values still big-endian.</summary>
+        public static (Telrevex_message_tcp_func_e command, byte[] payload) Read(Stream stream)
+        {
+            var reading = Task.Run(() =>
+            {
+                var header = ReadFully(stream, 14);
+                var body = ReadFully(stream, IPAddress.NetworkToHostOrder(BitConverter.ToInt32(header, 10)));
+                return ((Telrevex_message_tcp_func_e)((body[0] << 8) | body[1]), body.Skip(2).ToArray());
+            });
+            Assert.True(WaitFor(() => reading.IsCompleted), "the program sent nothing");
+            return reading.Result;
+        }
+
+        static byte[] ReadFully(Stream stream, int length)
+        {
+            var buffer = new byte[length];
+            for (int done = 0; done < length;)
+            {
+                int n = stream.Read(buffer, done, length - done);
+                if (n <= 0)
+                {
+                    throw new EndOfStreamException();
+                }
+                done += n;
+            }
+            return buffer;
+        }
+
+        public static int BigEndian(byte[] payload, int offset = 0) => IPAddress.NetworkToHostOrder(BitConverter.ToInt32(payload, offset));
+
         /// <summary>A Vital_Sign frame: breathing rate and energy, heart rate and energy, distance, moving energy, reliability, body move.</summary>
         public static byte[] VitalSign(float breath, float heart, int reliability) =>
             Frame(Telrevex_message_tcp_func_e.Telrevex_Msg_Tcp_Fuc_Vital_Sign, breath, 0.5f, heart, 0.25f, 1.2f, 0.1f, reliability, 0f, 0f);
+    }
+
+    /// <summary>Form1 with its TCP server started and this test connected to it as the sensor.</summary>
+    class TcpSensor : IDisposable
+    {
+        public readonly Form1 Form = Sensor.Open();
+        readonly TcpClient client = new TcpClient();
+
+        public TcpSensor()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Form.Type("textBoxServerPort", port.ToString());
+            Form.Fire("buttonStartServer_Click");
+            Assert.True(Sensor.WaitFor(() => { try { client.Connect(IPAddress.Loopback, port); return true; } catch (SocketException) { return false; } }));
+            Assert.True(Sensor.WaitFor(() => Form.Get<TextBox>("textBox_tcpClientIp").Text != ""));
+        }
+
+        public void Send(byte[] frame) => client.GetStream().Write(frame, 0, frame.Length);
+
+        public void Send(Telrevex_message_tcp_func_e command, params object[] values) => Send(Sensor.Frame(command, values));
+
+        public (Telrevex_message_tcp_func_e command, byte[] payload) Read() => Sensor.Read(client.GetStream());
+
+        public string History => Form.Get<TextBox>("textBoxAlarmingHistory").Text;
+
+        public void Dispose()
+        {
+            client.Close();
+            Form.Close();
+        }
     }
 }

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using Xunit;
@@ -22,22 +20,33 @@ namespace PrineVan.Tests
         [Fact]
         public void TcpSensorVitalSignsShowTheRates()
         {
-            var form = Sensor.Open();
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            form.Type("textBoxServerPort", port.ToString());
-            form.Fire("buttonStartServer_Click");
-            using (var sensor = new TcpClient())
+            using (var sensor = new TcpSensor())
             {
-                Assert.True(Sensor.WaitFor(() => { try { sensor.Connect(IPAddress.Loopback, port); return true; } catch (SocketException) { return false; } }));
-                Assert.True(Sensor.WaitFor(() => form.Get<TextBox>("textBox_tcpClientIp").Text != ""));
-                Assert.Equal("Connected", form.Get<Label>("lbStatus").Text);
-                sensor.GetStream().Write(Sensor.VitalSign(15, 72, 80), 0, Sensor.VitalSign(15, 72, 80).Length);
-                Assert.True(Sensor.WaitFor(() => form.Get<Label>("labelHeartBeatingBPM").Text == "72"));
-                Assert.Equal("15", form.Get<Label>("labelBreathingBPM").Text);
+                Assert.Equal("Connected", sensor.Form.Get<Label>("lbStatus").Text);
+                sensor.Send(Sensor.VitalSign(15, 72, 80));
+                Assert.True(Sensor.WaitFor(() => sensor.Form.Get<Label>("labelHeartBeatingBPM").Text == "72"));
+                Assert.Equal("15", sensor.Form.Get<Label>("labelBreathingBPM").Text);
             }
+        }
+
+        [Fact]
+        public void AdminCodeShowsThePanelAndHelpShowsWhileHovering()
+        {
+            var form = Sensor.Open();
+            var tabs = form.Get<TabControl>("tabControl1");
+            tabs.SelectedTab = form.Get<TabPage>("tabPage6");
+            form.Type("textBoxShowAdmin", "12312");
+            Assert.False(form.Get<Panel>("panelAdmin").Visible);
+            form.Type("textBoxShowAdmin", "123123");
+            Assert.True(form.Get<Panel>("panelAdmin").Visible);
+
+            tabs.SelectedTab = form.Get<TabPage>("tabPage2");
+            var help = form.Get<Label>("labelBoxBreathStopTimer_Help");
+            Assert.False(help.Visible);
+            form.Fire("labelBoxBreathStopTimer_MouseHover");
+            Assert.True(help.Visible);
+            form.Fire("labelBoxBreathStopTimer_MouseLeave");
+            Assert.False(help.Visible);
             form.Close();
         }
     }
