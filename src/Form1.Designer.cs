@@ -732,11 +732,11 @@ namespace PrineVan
             this.buttonGetWorkRange.Size = new Size(60, 23);
             this.buttonGetWorkRange.Text = "Get";
             this.buttonGetWorkRange.Click += new EventHandler(this.buttonGetWorkRange_Click);
-            this.radioButtonCloseScanRange.AutoSize = true;
             this.radioButtonCloseScanRange.Location = new Point(417, 18);
+            this.radioButtonCloseScanRange.Size = new Size(70, 23);
             this.radioButtonCloseScanRange.Text = "Close";
-            this.radioButtonOpenScanRange.AutoSize = true;
             this.radioButtonOpenScanRange.Location = new Point(495, 18);
+            this.radioButtonOpenScanRange.Size = new Size(70, 23);
             this.radioButtonOpenScanRange.Text = "Open";
             this.label8.AutoSize = true;
             this.label8.Location = new Point(15, 48);

@@ -17,7 +17,7 @@ static class Sensor
 {
     const string Prefix = "Telrevex_Msg_Tcp_Fuc_";
     // The sensor's settings by name, in the units that the program sends; the upload interval counts 50 ms steps.
-    static readonly Dictionary<string, double> settings = new Dictionary<string, double> { ["Upload_Interval"] = 20 };
+    static readonly Dictionary<string, double> settings = new Dictionary<string, double> { ["Upload_Interval"] = 4 };
     static readonly string[] floatsSet = { "Scan_Range", "In_Bed_Signal_Thresh" };
     static readonly string[] floatsGot = { "Sleep_Body_Movement", "In_Bed_Signal_Thresh" };
     static readonly DateTime start = DateTime.Now;
