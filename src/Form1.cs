@@ -470,8 +470,9 @@ namespace PrineVan
                                                     if (await lanBle.Connect(dev.BluetoothDeviceId.Id, service, characteristic, characteristicNotify) == 0)
                                                     {
                                                         // The receive handler is attached on each successful
-                                                        // connect; a second connect without detaching would
-                                                        // raise every notification twice.
+                                                        // connect, after detaching it, so that a reconnect
+                                                        // does not raise every notification twice.
+                                                        lanBle.OnRev -= LanBle_OnRev;
                                                         lanBle.OnRev += LanBle_OnRev;
                                                         Invoke(new Action(() =>
                                                         {

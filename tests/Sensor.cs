@@ -106,11 +106,12 @@ namespace PrineVan.Tests
     /// <summary>Form1 with its TCP server started and this test connected to it as the sensor.</summary>
     class TcpSensor : IDisposable
     {
-        public readonly Form1 Form = Sensor.Open();
+        public readonly Form1 Form;
         readonly TcpClient client = new TcpClient();
 
-        public TcpSensor()
+        public TcpSensor(Form1 form = null)
         {
+            Form = form ?? Sensor.Open();
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;

@@ -7,13 +7,20 @@ namespace PrineVan.Tests
     public class StartTests
     {
         [Fact]
-        public void WindowOpensWithSixTabsAndChartAxes()
+        public void WindowOpensWithSixTabsAndChartAxesAndRestoresTheNetworkFields()
         {
             var form = Sensor.Open();
             Assert.Equal(6, form.Get<TabControl>("tabControl1").TabPages.Count);
             var axis = form.Get<Chart>("chart1").ChartAreas[0].AxisX;
             Assert.Equal(0, axis.Minimum);
             Assert.Equal(512, axis.Maximum);
+            form.Type("comboBoxIp", "127.0.0.1");
+            form.Type("textBoxStaticDns2", "10.0.0.2");
+            form.Close();
+
+            form = Sensor.Open();
+            Assert.Equal("127.0.0.1", form.Get<ComboBox>("comboBoxIp").Text);
+            Assert.Equal("10.0.0.2", form.Get<TextBox>("textBoxStaticDns2").Text);
             form.Close();
         }
 
