@@ -16,11 +16,13 @@ namespace PrineVan.Tests
             Assert.Equal(512, axis.Maximum);
             form.Type("comboBoxIp", "127.0.0.1");
             form.Type("textBoxStaticDns2", "10.0.0.2");
+            form.Type("textBoxStaticMask", "");
             form.Close();
 
             form = Sensor.Open();
             Assert.Equal("127.0.0.1", form.Get<ComboBox>("comboBoxIp").Text);
             Assert.Equal("10.0.0.2", form.Get<TextBox>("textBoxStaticDns2").Text);
+            Assert.Equal("", form.Get<TextBox>("textBoxStaticMask").Text);
             form.Close();
         }
 
