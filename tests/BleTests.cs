@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -14,11 +15,11 @@ namespace PrineVan.Tests
     class BleSensor
     {
         public readonly Form1 Form = Sensor.Open();
+        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         NetworkStream link;
 
         public BleSensor()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Environment.SetEnvironmentVariable("PRINEVAN_BLE_SENSORS",
                 $"Other-Device=127.0.0.1:1,CylaVel-Test=127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
@@ -30,13 +31,16 @@ namespace PrineVan.Tests
             Assert.Equal("CylaVel-Test", devices.Items[0]);
             Form.Fire("buttonBluetoothScan_Click");
             Assert.Equal("Scan", Form.Get<Button>("buttonBluetoothScan").Text);
-
             devices.SelectedIndex = 0;
+            Connect();
+        }
+
+        public void Connect()
+        {
             Form.Fire("ButtonBluetoothConnect_Click");
             var accepting = listener.AcceptTcpClientAsync();
             Assert.True(Sensor.WaitFor(() => accepting.IsCompleted));
             link = accepting.Result.GetStream();
-            listener.Stop();
             Assert.True(Sensor.WaitFor(() => State == "Connected"));
             Assert.Equal(100, Form.Get<ProgressBar>("progressBarConnectBle").Value);
         }
@@ -128,6 +132,11 @@ namespace PrineVan.Tests
             form.Fire("ButtonBluetoothConnect_Click");
             Assert.Equal("Connect", form.Get<Button>("buttonBluetoothConnect").Text);
             Assert.True(sensor.LinkClosed());
+
+            sensor.Connect();
+            sensor.Send(new byte[] { 1 });
+            Assert.True(Sensor.WaitFor(() => Regex.Matches(form.Get<TextBox>("textBoxAlarmingHistory").Text, "Write Succeed").Count == 2));
+            Assert.False(Sensor.WaitFor(() => Regex.Matches(form.Get<TextBox>("textBoxAlarmingHistory").Text, "Write Succeed").Count > 2, 500), "a reconnect handles each notification once");
             form.Close();
         }
 
