@@ -56,14 +56,7 @@ namespace PrineVan.Tests
         /// <summary>The next message that the program writes, or null when none comes within the time.</summary>
         public byte[] Read(int milliseconds = 5000)
         {
-            var reading = Task.Run(() =>
-            {
-                var length = new byte[4];
-                link.Read(length, 0, 4);
-                var message = new byte[IPAddress.NetworkToHostOrder(BitConverter.ToInt32(length, 0))];
-                for (int done = 0; done < message.Length; done += link.Read(message, done, message.Length - done)) { }
-                return message;
-            });
+            var reading = Task.Run(() => Sensor.ReadFully(link, Sensor.BigEndian(Sensor.ReadFully(link, 4))));
             return Sensor.WaitFor(() => reading.IsCompleted, milliseconds) ? reading.Result : null;
         }
 

@@ -30,6 +30,8 @@ namespace PrineVan.Tests
 
         public static T Get<T>(this Form1 form, string field) => (T)typeof(Form1).GetField(field, Flags).GetValue(form);
 
+        public static void Set(this Form1 form, string field, object value) => typeof(Form1).GetField(field, Flags).SetValue(form, value);
+
         public static void Fire(this Form1 form, string handler) =>
             typeof(Form1).GetMethod(handler, Flags).Invoke(form, new object[] { null, EventArgs.Empty });
 
@@ -81,7 +83,7 @@ namespace PrineVan.Tests
             return reading.Result;
         }
 
-        static byte[] ReadFully(Stream stream, int length)
+        public static byte[] ReadFully(Stream stream, int length)
         {
             var buffer = new byte[length];
             for (int done = 0; done < length;)

@@ -20,8 +20,8 @@ namespace PrineVan.Tests
         // The chosen file as btnSelectFile_WithOutStm32_Click loads it (its dialog can't be answered here).
         static void Choose(Form1 form, byte[] file)
         {
-            typeof(Form1).GetField("g_File_Buffer_WithoutSTM32", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(form, file.ToList());
-            typeof(Form1).GetField("g_BinBuffer_WithoutSTM32", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(form, new List<byte>());
+            form.Set("g_File_Buffer_WithoutSTM32", file.ToList());
+            form.Set("g_BinBuffer_WithoutSTM32", new List<byte>());
         }
 
         [Fact]
