@@ -12,6 +12,7 @@ using System.Net.Sockets;
 using System.Drawing.Drawing2D;
 using System.Threading;
 using System.Net;
+using System.Globalization;
 using MetroFramework.Forms;
 using System.Windows.Interop;
 using Windows.Devices.Bluetooth;
@@ -80,7 +81,7 @@ namespace PrineVan
 						Array.Clear(recvBuffer, 0, recvBuffer.Length);    //Clears an entire array to 0
 						tryCount = 0;
 						try {
-							tryCount = SocketClient.Receive(recvBuffer, 0, 14, SocketFlags.None);
+							tryCount = receiveAll(recvBuffer, 0, 14);
 						} catch (Exception ex) {
 							Console.WriteLine(ex.ToString());
 							this.Invoke(new Action(() => {
@@ -95,7 +96,7 @@ namespace PrineVan
 							Array.Reverse(recvBuffer, 10, 4);   //大小端
 							int contentLen = BitConverter.ToInt32(recvBuffer, 10);
 							if (contentLen <= 300 && contentLen >= 0) {
-								tryCount = SocketClient.Receive(recvBuffer, 14, contentLen, SocketFlags.None);
+								tryCount = receiveAll(recvBuffer, 14, contentLen);
 								if (tryCount == contentLen) {   //读取完整数据
                                     var fullSliceData = new List<byte>();
 									for(int i = 0; i < contentLen+14; i++) {
@@ -119,6 +120,19 @@ namespace PrineVan
 			}
 		}
 
+		// Reads until count bytes have come or the link closes, since a frame may arrive in more than one segment.
+		int receiveAll(byte[] buffer, int offset, int count) {
+			int done = 0;
+			while (done < count) {
+				int more = SocketClient.Receive(buffer, offset + done, count - done, SocketFlags.None);
+				if (more == 0) {
+					break;
+				}
+				done += more;
+			}
+			return done;
+		}
+
 		private void checkSetValue(byte[] recvBuffer) {
 			if(recvBuffer[16] == 0) {
 				onAddHistory("Set Failed");
@@ -140,6 +154,7 @@ namespace PrineVan
 				} catch (Exception e) {
 					Console.WriteLine(fileDir);
 					Console.WriteLine(e.ToString());
+					throw;
 				}
 			}
 		}
@@ -164,13 +179,14 @@ namespace PrineVan
 				isContainDir(uuid.ToString());
 			} catch (Exception e) {
 				Console.WriteLine(e.ToString());
+				return;
 			}
 			var writer = getWriterByUUID(uuid);
-			var bytesToWrite = breathingBPM.ToString() + "," + breathingEnergy.ToString() + "," 
-				+ heartBeatingBPM.ToString() + "," + heartBeatingEnergy.ToString() + ","
-				+ distance.ToString() + ","
-				+ movingEnergy.ToString() + "," + reliability.ToString() + ","
-				+ bodyMoveEn.ToString() + "," + bodyMoveRange.ToString() + ","
+			var bytesToWrite = breathingBPM.ToString() + "," + breathingEnergy.ToString(CultureInfo.InvariantCulture) + "," 
+				+ heartBeatingBPM.ToString() + "," + heartBeatingEnergy.ToString(CultureInfo.InvariantCulture) + ","
+				+ distance.ToString(CultureInfo.InvariantCulture) + ","
+				+ movingEnergy.ToString(CultureInfo.InvariantCulture) + "," + reliability.ToString(CultureInfo.InvariantCulture) + ","
+				+ bodyMoveEn.ToString(CultureInfo.InvariantCulture) + "," + bodyMoveRange.ToString(CultureInfo.InvariantCulture) + ","
 				+ DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss_fff");
 			if (writer == null) {
 				var fileStream = new System.IO.FileStream(@".\" + uuid.ToString() + @"\" 
@@ -239,7 +255,7 @@ namespace PrineVan
 						bodyMoveEn = BitConverter.ToSingle(recvBuffer, location + step * 7);
 					}
 					float bodyMoveRange = 0.0f;
-					if (contentLen >= 32) {
+					if (contentLen > 32) {
 						bodyMoveRange = BitConverter.ToSingle(recvBuffer, location + step * 8);
 					}
 					if (bodyMoveEn > 100) {
@@ -255,8 +271,14 @@ namespace PrineVan
 						sumHeartBeatEnergy += Math.Abs(heartBeatingArray[i]);
 					}
 
-					if (checkBoxSaveFiles.Checked == true && textBoxlbUUID2.Text != "") {
-						SavingGroupingResultToFile(textBoxlbUUID2.Text, (int)breathingBPM, breathingEnergy,
+					bool saveFiles = false;
+					string uuid = "";
+					this.Invoke(new Action(() => {
+						saveFiles = checkBoxSaveFiles.Checked;
+						uuid = textBoxlbUUID2.Text;
+					}));
+					if (saveFiles == true && uuid != "") {
+						SavingGroupingResultToFile(uuid, (int)breathingBPM, breathingEnergy,
 						(int)heartBeatingBPM, heartBeatingEnergy, distance, movingEnergy, reliability, bodyMoveEn, bodyMoveRange);
 					}
 
@@ -652,12 +674,14 @@ namespace PrineVan
 						Int16 val_dc = BitConverter.ToInt16(recvBuffer, internalStep);
 						list.Add(val_dc);
 					}
-					int sample_fft_cnt = int.Parse(label_Sample_Cnt.Text);
-					sample_fft_cnt++;
+					string internalUuid = "";
 					this.Invoke(new Action(() => {
+						int sample_fft_cnt = int.Parse(label_Sample_Cnt.Text);
+						sample_fft_cnt++;
 						label_Sample_Cnt.Text = sample_fft_cnt.ToString();
+						internalUuid = textBoxlbUUID2.Text;
 					}));
-					SavingGroupingInternalToFile(textBoxlbUUID2.Text, 0, 0,
+					SavingGroupingInternalToFile(internalUuid, 0, 0,
 							0, 0, 0, 0, 0, list);
 					break;
 				case Telrevex_message_tcp_func_e.Telrevex_Msg_Tcp_Fuc_Sleep_Fall_Sleep:

@@ -1,6 +1,7 @@
 using MetroFramework.Forms;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 
@@ -93,13 +94,14 @@ namespace PrineVan
             }
             try
             {
-                // The error is only logged here. If the folder is missing, the FileStream below
-                // throws instead.
+                // The error is only logged here, and the row is not saved, since the FileStream
+                // below would throw without the folder.
                 isContainDir(uuid.ToString());
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.ToString());
+                return;
             }
             LA3_FileWriter fileWriter = getWriterByUUID(uuid);
             ////first time send to saving
@@ -112,7 +114,7 @@ namespace PrineVan
                 LA3_FileWriter fileWriterObj = new LA3_FileWriter(fs, sw, uuid);
                 list_FileWriters.Add(fileWriterObj);
                 //First line input
-                String msg = breathingBPM.ToString() + "," + breathingEnergy.ToString() + "," + heartBeatingBPM.ToString() + "," + heartBeatingEnergy.ToString() + "," + distance.ToString() + "," + movingEnergy.ToString() + "," + reliability.ToString() + ",";
+                String msg = breathingBPM.ToString() + "," + breathingEnergy.ToString(CultureInfo.InvariantCulture) + "," + heartBeatingBPM.ToString() + "," + heartBeatingEnergy.ToString(CultureInfo.InvariantCulture) + "," + distance.ToString(CultureInfo.InvariantCulture) + "," + movingEnergy.ToString(CultureInfo.InvariantCulture) + "," + reliability.ToString(CultureInfo.InvariantCulture) + ",";
                 // Every value ends with a comma, including the last one, so each row ends in a
                 // trailing comma.
                 for (int i = 0; i < internal_data_list.Count; i++)
@@ -129,7 +131,7 @@ namespace PrineVan
             }
             else if (fileWriter != null && fileWriter.looper == oneFilePerTime)//reach oneFilePerTime frame number, 
             {
-                String msg = breathingBPM.ToString() + "," + breathingEnergy.ToString() + "," + heartBeatingBPM.ToString() + "," + heartBeatingEnergy.ToString() + "," + distance.ToString() + "," + movingEnergy.ToString() + "," + reliability.ToString() + ",";
+                String msg = breathingBPM.ToString() + "," + breathingEnergy.ToString(CultureInfo.InvariantCulture) + "," + heartBeatingBPM.ToString() + "," + heartBeatingEnergy.ToString(CultureInfo.InvariantCulture) + "," + distance.ToString(CultureInfo.InvariantCulture) + "," + movingEnergy.ToString(CultureInfo.InvariantCulture) + "," + reliability.ToString(CultureInfo.InvariantCulture) + ",";
                 for (int i = 0; i < internal_data_list.Count; i++)
                 {
                     msg = msg + internal_data_list[i].ToString() + ",";
@@ -144,7 +146,7 @@ namespace PrineVan
             }
             else if (fileWriter != null && fileWriter.looper != 0 && fileWriter.looper != oneFilePerTime)
             {
-                String msg = breathingBPM.ToString() + "," + breathingEnergy.ToString() + "," + heartBeatingBPM.ToString() + "," + heartBeatingEnergy.ToString() + "," + distance.ToString() + "," + movingEnergy.ToString() + "," + reliability.ToString() + ",";
+                String msg = breathingBPM.ToString() + "," + breathingEnergy.ToString(CultureInfo.InvariantCulture) + "," + heartBeatingBPM.ToString() + "," + heartBeatingEnergy.ToString(CultureInfo.InvariantCulture) + "," + distance.ToString(CultureInfo.InvariantCulture) + "," + movingEnergy.ToString(CultureInfo.InvariantCulture) + "," + reliability.ToString(CultureInfo.InvariantCulture) + ",";
                 for (int i = 0; i < internal_data_list.Count; i++)
                 {
                     msg = msg + internal_data_list[i].ToString() + ",";

@@ -103,7 +103,7 @@ namespace PrineVan
                 //显示默认打开文件的文件名
                 labelBinFile_WithOutStm32.Text = selectedFileName.Substring(selectedFileName.LastIndexOf("\\") + 1);
                 //打开该BIN文件
-                FileStream fileStream = new FileStream(selectedFileName, System.IO.FileMode.Open, FileAccess.ReadWrite);
+                FileStream fileStream = new FileStream(selectedFileName, System.IO.FileMode.Open, FileAccess.Read);
                 BinaryReader reader = new BinaryReader(fileStream);
                 //清空bin数组
                 g_BinBuffer_WithoutSTM32 = new List<byte>();
@@ -190,10 +190,14 @@ namespace PrineVan
                 onSendBuffer(sendBuffer);
             }
 
-            // A new watchdog thread is started on every click, even when no link is open and
-            // nothing was sent.
-            Thread thread = new Thread(new ThreadStart(sendTimeOutThread));
-            thread.Start();
+            // One watchdog serves all clicks until it ends; it runs in the background, so one that
+            // waits for an upload that never starts does not keep the program alive after closing.
+            if (uploadWatchdog == null || !uploadWatchdog.IsAlive)
+            {
+                uploadWatchdog = new Thread(new ThreadStart(sendTimeOutThread));
+                uploadWatchdog.IsBackground = true;
+                uploadWatchdog.Start();
+            }
         }
 
 
@@ -202,7 +206,7 @@ namespace PrineVan
         /// <summary>
         /// Upload watchdog. It first waits until isStartUploading turns true, then fails the upload
         /// if lastUpgradeTime goes more than five seconds without being refreshed. If the upload
-        /// never starts, the first loop never exits and the thread stays alive.
+        /// never starts, the first loop never exits and the thread waits until the program ends.
         /// </summary>
         void sendTimeOutThread()
         {

@@ -287,14 +287,27 @@ namespace PrineVan
             }
             buttonStartSerialPort.Enabled = false;
             buttonStartServer.Enabled = false;
-            // The status turns to Connected before Open is called, so a failed Open throws with
-            // the label already showing Connected and the buttons disabled.
+            // The status turns to Connected before Open is called; a failed Open (a busy or
+            // missing port) puts the status and the buttons back, so the user can try again.
             lbStatus.Text = "Connected";
             lbStatus.ForeColor = System.Drawing.Color.Green;
             serialPort = new SerialPort();
             serialPort.BaudRate = 115200;
             serialPort.PortName = comboBoxSerialPort.Text;
-            serialPort.Open();
+            try
+            {
+                serialPort.Open();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.ToString());
+                serialPort = null;
+                lbStatus.Text = "Disconnected";
+                lbStatus.ForeColor = System.Drawing.Color.Red;
+                buttonStartSerialPort.Enabled = true;
+                buttonStartServer.Enabled = true;
+                return;
+            }
             // isRunning is set before the receive thread starts, since its loop checks the flag
             // right away.
             isRunning = true;
@@ -333,9 +346,9 @@ namespace PrineVan
                         if (uartLength > 300 || uartLength < 0)
                             continue;
                         // Waits, polling every 50 ms, until the whole payload is buffered so one
-                        // Read returns it in full; the loop has no timeout and exits only on a
-                        // complete read or a short read.
-                        while (true)
+                        // Read returns it in full; the loop has no timeout and exits on a complete
+                        // read, a short read or when the link is stopped.
+                        while (isRunning)
                         {
                             if (serialPort.BytesToRead >= uartLength)
                             {
@@ -415,6 +428,8 @@ namespace PrineVan
             {
                 Task.Factory.StartNew(() =>
                 {
+                    // Every way a connect attempt can fail enables the button again for a retry.
+                    Action connectFailed = () => Invoke(new Action(() => buttonBluetoothConnect.Enabled = true));
                     int SelectedIndex = 0;
                     // The selected index is read on the UI thread, because the combo box must not
                     // be touched from the worker task.
@@ -433,8 +448,7 @@ namespace PrineVan
                                 var services = asyncInfo.GetResults().Services;
                                 // The sensor is recognised by its service count: exactly three
                                 // services are expected, and the third one carries the data
-                                // characteristics. Any other count stops the connect attempt with
-                                // the button left disabled.
+                                // characteristics. Any other count stops the connect attempt.
                                 if (services.Count == 3)
                                 {
                                     Invoke(new Action(() =>
@@ -482,15 +496,29 @@ namespace PrineVan
                                                             buttonBluetoothConnect.Enabled = true;
                                                         }));
                                                     }
+                                                    else
+                                                    {
+                                                        connectFailed();
+                                                    }
+                                                }
+                                                else
+                                                {
+                                                    connectFailed();
                                                 }
                                                 break;
                                             default:
+                                                connectFailed();
                                                 break;
                                         }
                                     };
                                 }
+                                else
+                                {
+                                    connectFailed();
+                                }
                                 break;
                             default:
+                                connectFailed();
                                 break;
 
                         }
@@ -689,13 +717,12 @@ namespace PrineVan
             {
                 return;
             }
-            // The lookup runs on the scan thread but the add happens inside Invoke, so two quick
-            // reports of one device could both find nothing and both be added.
-            var newBleDev = bluetoothList.Find(d => d.DeviceId == bleDevice.DeviceId);
-
+            // The lookup and the add both run inside Invoke, on the UI thread that also clears the
+            // list, so two quick reports of one device add it once.
             Console.WriteLine(bleDevice.Name);
             this.Invoke(new Action(() =>
             {
+                var newBleDev = bluetoothList.Find(d => d.DeviceId == bleDevice.DeviceId);
                 if (newBleDev == null)
                 {
                     // Only devices whose advertised name contains "CylaVel" are listed.
@@ -823,6 +850,7 @@ namespace PrineVan
 
         bool isStartUploading = false;
         DateTime lastUpgradeTime;
+        private Thread uploadWatchdog;
 
         private void buttonSetBodyMovement_Click(object sender, EventArgs e)
         {

@@ -134,6 +134,24 @@ namespace PrineVan.Tests
         }
 
         [Fact]
+        public void AFailedConnectCanBeTriedAgain()
+        {
+            Environment.SetEnvironmentVariable("PRINEVAN_BLE_SENSORS", "CylaVel-Off=127.0.0.1:1");
+            var form = Sensor.Open();
+            form.Fire("buttonBluetoothScan_Click");
+            var devices = form.Get<ComboBox>("comboBoxScanBluetooth");
+            Assert.True(Sensor.WaitFor(() => devices.Items.Count > 0));
+            form.Fire("buttonBluetoothScan_Click");
+            devices.SelectedIndex = 0;
+            var connect = form.Get<Button>("buttonBluetoothConnect");
+            form.Fire("ButtonBluetoothConnect_Click");
+            Assert.False(connect.Enabled);
+            Assert.True(Sensor.WaitFor(() => connect.Enabled));
+            Assert.Equal("Connect", connect.Text);
+            form.Close();
+        }
+
+        [Fact]
         public void SwitchToServerIsNotSentWhileATcpLinkIsOpen()
         {
             var sensor = new BleSensor();

@@ -21,6 +21,10 @@ namespace PrineVan.Tests
                 var form = Sensor.Open();
                 form.Fire("buttonStartSerialPort_Click");
                 Assert.True(form.Get<Button>("buttonStartSerialPort").Enabled, "an empty choice does nothing");
+                form.Get<ComboBox>("comboBoxSerialPort").Text = dir + "/missing";
+                form.Fire("buttonStartSerialPort_Click");
+                Assert.True(form.Get<Button>("buttonStartSerialPort").Enabled, "a port that fails to open can be tried again");
+                Assert.Equal("Disconnected", form.Get<Label>("lbStatus").Text);
                 form.Get<ComboBox>("comboBoxSerialPort").Text = dir + "/ttyUSB9";
                 form.Fire("buttonStartSerialPort_Click");
                 using (var cable = new FileStream(dir + "/sensor", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1))

@@ -1,6 +1,9 @@
+using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using Xunit;
+using Cmd = PrineVan.Telrevex_message_tcp_func_e;
 
 namespace PrineVan.Tests
 {
@@ -35,6 +38,16 @@ namespace PrineVan.Tests
                 sensor.Send(Sensor.VitalSign(15, 72, 80));
                 Assert.True(Sensor.WaitFor(() => sensor.Form.Get<Label>("labelHeartBeatingBPM").Text == "72"));
                 Assert.Equal("15", sensor.Form.Get<Label>("labelBreathingBPM").Text);
+
+                // A frame with no body-move range (32-byte payload) that arrives in three segments, split in its header and its body.
+                var frame = Sensor.Frame(Cmd.Telrevex_Msg_Tcp_Fuc_Vital_Sign, 12f, 0.5f, 64f, 0.25f, 1.2f, 0.1f, 80, 0f);
+                sensor.Send(frame.Take(7).ToArray());
+                Thread.Sleep(300);
+                sensor.Send(frame.Skip(7).Take(13).ToArray());
+                Thread.Sleep(300);
+                sensor.Send(frame.Skip(20).ToArray());
+                Assert.True(Sensor.WaitFor(() => sensor.Form.Get<Label>("labelHeartBeatingBPM").Text == "64"));
+                Assert.Equal("12", sensor.Form.Get<Label>("labelBreathingBPM").Text);
             }
         }
 
