@@ -113,10 +113,20 @@ namespace PrineVan
 							}
 							Console.WriteLine();
 						}
+					} else if (SocketClient.Poll(0, SelectMode.SelectRead)) {
+						// Readable with nothing to read: the sensor closed the link (a reboot, for
+						// example), so the server waits for it to connect again.
+						this.Invoke(new Action(() => {
+							lbStatus.Text = "Disconnected";
+							lbStatus.ForeColor = System.Drawing.Color.Red;
+						}));
+						break;
 					} else {
 						Thread.Sleep(100);
 					}
 				}
+				// The link that ended is closed before the next one is accepted in its place.
+				SocketClient.Close();
 			}
 		}
 

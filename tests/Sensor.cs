@@ -109,19 +109,29 @@ namespace PrineVan.Tests
     class TcpSensor : IDisposable
     {
         public readonly Form1 Form;
-        readonly TcpClient client = new TcpClient();
+        TcpClient client = new TcpClient();
+        readonly int port;
 
         public TcpSensor(Form1 form = null)
         {
             Form = form ?? Sensor.Open();
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
             Form.Type("textBoxServerPort", port.ToString());
             Form.Fire("buttonStartServer_Click");
             Assert.True(Sensor.WaitFor(() => { try { client.Connect(IPAddress.Loopback, port); return true; } catch (SocketException) { return false; } }));
             Assert.True(Sensor.WaitFor(() => Form.Get<TextBox>("textBox_tcpClientIp").Text != ""));
+        }
+
+        /// <summary>The sensor closes its link, as on a reboot, and connects again.</summary>
+        public void Reconnect()
+        {
+            client.Close();
+            Assert.True(Sensor.WaitFor(() => Form.Get<Label>("lbStatus").Text == "Disconnected"));
+            client = new TcpClient();
+            client.Connect(IPAddress.Loopback, port);
         }
 
         public void Send(byte[] frame) => client.GetStream().Write(frame, 0, frame.Length);

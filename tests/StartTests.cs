@@ -48,6 +48,11 @@ namespace PrineVan.Tests
                 sensor.Send(frame.Skip(20).ToArray());
                 Assert.True(Sensor.WaitFor(() => sensor.Form.Get<Label>("labelHeartBeatingBPM").Text == "64"));
                 Assert.Equal("12", sensor.Form.Get<Label>("labelBreathingBPM").Text);
+
+                sensor.Reconnect();
+                sensor.Send(Sensor.VitalSign(18, 75, 80));
+                Assert.True(Sensor.WaitFor(() => sensor.Form.Get<Label>("labelHeartBeatingBPM").Text == "75"));
+                Assert.Equal("Connected", sensor.Form.Get<Label>("lbStatus").Text);
             }
         }
 
