@@ -96,7 +96,7 @@ namespace PrineVan
             {
                 // The error is only logged here, and the row is not saved, since the FileStream
                 // below would throw without the folder.
-                isContainDir(uuid.ToString());
+                createDirIfMissing(uuid.ToString());
             }
             catch (Exception ex)
             {

@@ -38,8 +38,8 @@ namespace PrineVan
 			while (isRunning == true) {
 				if(m_sliceDataList.Count > 0) {
 					if (m_sliceDataList[0] != null) {
-						byte[] sendBytes = m_sliceDataList[0].ToArray();
-						onProcessingData(sendBytes, breathingArray, heartBeatingArray);
+						byte[] frameBytes = m_sliceDataList[0].ToArray();
+						onProcessingData(frameBytes, breathingArray, heartBeatingArray);
 					}
 					m_sliceDataList.RemoveAt(0);
 				} else {
@@ -75,13 +75,13 @@ namespace PrineVan
 					textBox_tcpClientIp.Text = SocketClient.RemoteEndPoint.ToString();
 				}));
 				byte[] recvBuffer = new byte[4096];
-				int tryCount = 0;
+				int recvCount = 0;
 				while (true == isRunning) {
 					if (SocketClient.Available > 0) {
 						Array.Clear(recvBuffer, 0, recvBuffer.Length);    //Clears an entire array to 0
-						tryCount = 0;
+						recvCount = 0;
 						try {
-							tryCount = receiveAll(recvBuffer, 0, 14);
+							recvCount = receiveAll(recvBuffer, 0, 14);
 						} catch (Exception ex) {
 							Console.WriteLine(ex.ToString());
 							this.Invoke(new Action(() => {
@@ -91,13 +91,13 @@ namespace PrineVan
 							break;
 						}
 
-						if ((tryCount == 14 && recvBuffer[0] == 0x13 && recvBuffer[1] == 0x01) ||
-							(tryCount == 14 && recvBuffer[0] == 0x12 && recvBuffer[1] == 0x01)) {  //stm21 single
+						if ((recvCount == 14 && recvBuffer[0] == 0x13 && recvBuffer[1] == 0x01) ||
+							(recvCount == 14 && recvBuffer[0] == 0x12 && recvBuffer[1] == 0x01)) {  //stm21 single
 							Array.Reverse(recvBuffer, 10, 4);   //大小端
 							int contentLen = BitConverter.ToInt32(recvBuffer, 10);
 							if (contentLen <= 300 && contentLen >= 0) {
-								tryCount = receiveAll(recvBuffer, 14, contentLen);
-								if (tryCount == contentLen) {   //读取完整数据
+								recvCount = receiveAll(recvBuffer, 14, contentLen);
+								if (recvCount == contentLen) {   //读取完整数据
                                     var fullSliceData = new List<byte>();
 									for(int i = 0; i < contentLen+14; i++) {
 										fullSliceData.Add(recvBuffer[i]);
@@ -108,7 +108,7 @@ namespace PrineVan
 						} else {
 							//过滤不完整数据，另外只读取到一半也需要过滤
 							Console.WriteLine("不完整报文");
-							for (int i = 0; i < 14 + tryCount; i++) {
+							for (int i = 0; i < 14 + recvCount; i++) {
 								Console.Write("{0:X2} ", recvBuffer[i]);
 							}
 							Console.WriteLine();
@@ -157,7 +157,7 @@ namespace PrineVan
 			}));
 		}
 
-		private void isContainDir(string fileDir) {
+		private void createDirIfMissing(string fileDir) {
 			if (!System.IO.Directory.Exists(fileDir)) {
 				try {
 					System.IO.Directory.CreateDirectory(fileDir);    //不存在则创建目录!
@@ -186,7 +186,7 @@ namespace PrineVan
 			}
 			try {
 				//检查文件夹存在
-				isContainDir(uuid.ToString());
+				createDirIfMissing(uuid.ToString());
 			} catch (Exception e) {
 				Console.WriteLine(e.ToString());
 				return;
@@ -245,8 +245,8 @@ namespace PrineVan
 					this.Invoke(new Action(() => {
 						labelRidVersion.Text = version;
 					}));
-					byte[] data_GetTime = getSendData(Telrevex_message_tcp_func_e.Telrevex_Msg_Tcp_Fuc_RID_Version, null);
-					onSendBuffer(data_GetTime);
+					byte[] data_RidVersion = getSendData(Telrevex_message_tcp_func_e.Telrevex_Msg_Tcp_Fuc_RID_Version, null);
+					onSendBuffer(data_RidVersion);
 					break;
 				case Telrevex_message_tcp_func_e.Telrevex_Msg_Tcp_Fuc_Vital_Sign:
 					int step = 4;
@@ -753,7 +753,7 @@ namespace PrineVan
 			}
 
 			comboBoxIp.Items.Clear();
-			var ips = GetLocalAdapterBroadcastAddrs();
+			var ips = GetLocalAdapterIPv4Addrs();
 			foreach(var ip in ips) {
 				comboBoxIp.Items.Add(ip.ToString());
 			}

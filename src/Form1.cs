@@ -540,10 +540,10 @@ namespace PrineVan
 
         private void buttonGetBleVersion_Click(object sender, EventArgs e)
         {
-            var useUnicodeString = "v,";
+            var command = "v,";
             // Encoding.Default is the system ANSI code page on .NET Framework, so characters
             // outside it in a command are not sent as typed.
-            byte[] arry_bytes = Encoding.Default.GetBytes(useUnicodeString);
+            byte[] arry_bytes = Encoding.Default.GetBytes(command);
             if (lanBle.NotifyCharacteristic != null)
             {
                 Console.WriteLine(lanBle.Write(arry_bytes));
@@ -662,8 +662,8 @@ namespace PrineVan
             {
                 if (labelBluetoothState.Text == "Connected")
                 {
-                    var useUnicodeString = "cb,";
-                    byte[] arry_bytes = Encoding.Default.GetBytes(useUnicodeString);
+                    var command = "cb,";
+                    byte[] arry_bytes = Encoding.Default.GetBytes(command);
 
                     if (lanBle.NotifyCharacteristic != null)
                     {
@@ -736,7 +736,7 @@ namespace PrineVan
         }
 
 
-        private List<IPAddress> GetLocalAdapterBroadcastAddrs()
+        private List<IPAddress> GetLocalAdapterIPv4Addrs()
         {
             // Collects the IPv4 unicast addresses of Ethernet and Wi-Fi adapters that are up;
             // loopback, virtual and down adapters are left out, and the list is empty when none
