@@ -96,7 +96,7 @@ namespace PrineVan
             {
                 // The error is only logged here, and the row is not saved, since the FileStream
                 // below would throw without the folder.
-                createDirIfMissing(uuid.ToString());
+                createDirIfMissing(uuid);
             }
             catch (Exception ex)
             {
@@ -109,7 +109,7 @@ namespace PrineVan
             {
                 // The path is relative to the working directory. Milliseconds in the name keep
                 // files for the same device apart when rollovers happen within one second.
-                FileStream fs = new FileStream(".\\" + uuid.ToString() + "\\" + System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss_fff") + ".txt", FileMode.Create, FileAccess.ReadWrite);
+                FileStream fs = new FileStream(".\\" + uuid + "\\" + System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss_fff") + ".txt", FileMode.Create, FileAccess.ReadWrite);
                 StreamWriter sw = new StreamWriter(fs);
                 LA3_FileWriter fileWriterObj = new LA3_FileWriter(fs, sw, uuid);
                 list_FileWriters.Add(fileWriterObj);

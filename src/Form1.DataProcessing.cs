@@ -31,10 +31,6 @@ namespace PrineVan
 				breathingArray.Add(0);
 				heartBeatingArray.Add(0);
 			}
-			var tempList = new List<float>();
-			for(int i = 0; i < 100; i++) {
-				tempList.Add(0);
-			}
 			while (isRunning == true) {
 				if(m_sliceDataList.Count > 0) {
 					if (m_sliceDataList[0] != null) {
@@ -186,7 +182,7 @@ namespace PrineVan
 			}
 			try {
 				//检查文件夹存在
-				createDirIfMissing(uuid.ToString());
+				createDirIfMissing(uuid);
 			} catch (Exception e) {
 				Console.WriteLine(e.ToString());
 				return;
@@ -199,7 +195,7 @@ namespace PrineVan
 				+ bodyMoveEn.ToString(CultureInfo.InvariantCulture) + "," + bodyMoveRange.ToString(CultureInfo.InvariantCulture) + ","
 				+ DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss_fff");
 			if (writer == null) {
-				var fileStream = new System.IO.FileStream(@".\" + uuid.ToString() + @"\" 
+				var fileStream = new System.IO.FileStream(@".\" + uuid + @"\" 
 					+ DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss_fff") + ".txt", 
 					System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite);
 				var streamWriter = new System.IO.StreamWriter(fileStream);
@@ -257,8 +253,6 @@ namespace PrineVan
 					float heartBeatingEnergy = BitConverter.ToSingle(recvBuffer, location + step * 3);
 					float distance = BitConverter.ToSingle(recvBuffer, location + step * 4);
 					float movingEnergy = BitConverter.ToSingle(recvBuffer, location + step * 5);
-					float fftBpmCM = BitConverter.ToSingle(recvBuffer, location + step * 5);
-					float fftBpm4Hz = BitConverter.ToSingle(recvBuffer, location + step * 6);
 					float reliability = BitConverter.ToInt32(recvBuffer, location + step * 6);
 					float bodyMoveEn = 0.0f;
 					if (contentLen > 28) {

@@ -99,7 +99,7 @@ namespace PrineVan
             if (openFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 //获得默认打开文件的完整路径
-                string selectedFileName = openFileDialog1.FileName.ToString();
+                string selectedFileName = openFileDialog1.FileName;
                 //显示默认打开文件的文件名
                 labelBinFile_WithOutStm32.Text = selectedFileName.Substring(selectedFileName.LastIndexOf("\\") + 1);
                 //打开该BIN文件
@@ -121,7 +121,7 @@ namespace PrineVan
                 {
                     g_File_Buffer_WithoutSTM32.Add(g_BinBuffer_WithoutSTM32[i]);
                 }
-                btnOTAUploadingBin_WithOutStm32.Enabled = true; ;
+                btnOTAUploadingBin_WithOutStm32.Enabled = true;
             }
         }
 
@@ -169,8 +169,7 @@ namespace PrineVan
                 // Over Bluetooth, a "tr," text command goes out before the upgrade start. The 500
                 // ms sleep gives the device time before the binary frames begin. This sleep blocks
                 // the UI thread.
-                String command = "tr"
-                               + ",";
+                String command = "tr,";
                 byte[] bArray = System.Text.Encoding.Default.GetBytes(command);
                 if (lanBle.NotifyCharacteristic != null)
                 {
@@ -321,7 +320,7 @@ namespace PrineVan
             // 0 once the finish command has gone out.
             Invoke(new Action(() =>
             {
-                lbUploadingProgress_WithoutStm32.Text = (g_BinBuffer_WithoutSTM32.Count).ToString() + " bytes";
+                lbUploadingProgress_WithoutStm32.Text = g_BinBuffer_WithoutSTM32.Count.ToString() + " bytes";
             }));
             
         }

@@ -604,7 +604,7 @@ namespace PrineVan
                 {
                     return;
                 }
-                ssid = comboBoxScanWifi.Text.ToString();
+                ssid = comboBoxScanWifi.Text;
             }
             else
             {
@@ -631,7 +631,7 @@ namespace PrineVan
                 {
                     return;
                 }
-                IP = comboBoxIp.Text.ToString();
+                IP = comboBoxIp.Text;
             }
             else
             {
@@ -676,9 +676,8 @@ namespace PrineVan
             }
         }
 
-        private void LanBle_OnRev(object sender, byte[] data)
+        private void LanBle_OnRev(object sender, byte[] recvData)
         {
-            byte[] recvData = data;
             Console.Write($"接收: ");
             for (int i = 0; i < recvData.Length; i++)
             {
@@ -687,7 +686,7 @@ namespace PrineVan
             Console.WriteLine();
             // A single 0x01 byte is taken as acknowledgement of a write; payloads longer than 14
             // bytes are data frames; anything else is treated as the version text.
-            if (recvData.Length == 1 && recvData[0] == (byte)1)
+            if (recvData.Length == 1 && recvData[0] == 1)
             {
                 onAddHistory($"Write Succeed");
             }
