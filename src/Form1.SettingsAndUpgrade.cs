@@ -27,8 +27,8 @@ namespace PrineVan
         private void buttonSetTargetMissedTimer_Click(object sender, EventArgs e)
         {
             byte[] sendBuffer;
-            // The textbox value is sent as a 4-byte unsigned int in machine byte order, for
-            // example 30 becomes 1E 00 00 00. Empty text, negative numbers or values above
+            // The textbox value is sent as a 4-byte unsigned int, big-endian (getSendData reverses
+            // it), for example 30 becomes 00 00 00 1E. Empty text, negative numbers or values above
             // 4294967295 throw before anything is sent.
             sendBuffer = getSendData(Telrevex_message_tcp_func_e.Telrevex_Msg_Tcp_Fuc_Set_Target_Missed_Alarm_Timer, BitConverter.GetBytes(UInt32.Parse(textBoxTargetMissedTimer.Text)));
             onSendBuffer(sendBuffer);
@@ -522,8 +522,8 @@ namespace PrineVan
     }
 
     /// <summary>
-    /// Holds an open file and its writer together with a uuid. looper starts at 0 and is neither
-    /// read nor changed in this code.
+    /// Holds an open file and its writer together with a uuid. looper counts the rows written to
+    /// the file, up to oneFilePerTime.
     /// </summary>
     public class LA3_FileWriter
     {

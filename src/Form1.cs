@@ -763,8 +763,8 @@ namespace PrineVan
 
         private void buttonSetWorkRange_Click(object sender, EventArgs e)
         {
-            // The range is sent as the 4-byte float encoding of the host, little-endian on
-            // Windows; float.Parse follows the current culture's decimal separator.
+            // The range is sent as a 4-byte float, big-endian (getSendData reverses it);
+            // float.Parse follows the current culture's decimal separator.
             byte[] sendBuffer = getSendData(Telrevex_message_tcp_func_e.Telrevex_Msg_Tcp_Fuc_Set_Scan_Range, BitConverter.GetBytes(float.Parse(textBoxWorkRange.Text)));
             onSendBuffer(sendBuffer);
         }
@@ -885,7 +885,7 @@ namespace PrineVan
 
         private void buttonSetSignalThresh_Click(object sender, EventArgs e)
         {
-            // The threshold goes as a host-order 4-byte float, in the same way as the work range.
+            // The threshold goes as a big-endian 4-byte float, in the same way as the work range.
             byte[] sendBuffer = getSendData(Telrevex_message_tcp_func_e.Telrevex_Msg_Tcp_Fuc_Set_In_Bed_Signal_Thresh, BitConverter.GetBytes(float.Parse(textBoxSetSignalThresh.Text)));
             onSendBuffer(sendBuffer);
         }
